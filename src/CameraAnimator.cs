@@ -24,12 +24,16 @@ public class CameraAnimator : MonoBehaviour
         _audio = GetComponent<AudioSource>();
         int childCount = transform.childCount;
         _keys = new Keyframe[childCount];
+        for (int i = 0; i < childCount; i++)
+        {
+            _keys[i] = transform.GetChild(i).GetComponent<Keyframe>();
+        }
     }
 
     void Apply(Keyframe lhs, Keyframe rhs, float t)
     {
-        // Converts elapsed segment time to a 0..1 blend factor using the start key's duration.
-        t /= lhs.duration;
+        // Converts elapsed segment time to a 0..1 blend factor using the end key's duration.
+        t /= rhs.duration;
         _camera.fieldOfView = (rhs.fov - lhs.fov) * t + lhs.fov;
         _glitch_kaleido.SetFloat("_Kaleido", (rhs.kaleidoSpeed - lhs.kaleidoSpeed) * t + lhs.kaleidoSpeed);
         _glitch_kaleido.SetFloat("_Glitch", (rhs.glitch - lhs.glitch) * t + lhs.glitch);
@@ -45,10 +49,11 @@ public class CameraAnimator : MonoBehaviour
         // segment.
         if (_audio.time - _timeOffset > _keys[_cursor + 1].duration)
         {
+            _timeOffset += _keys[_cursor + 1].duration;
             _cursor += 2;
         }
 
-        if (_cursor > _keys.Length)
+        if (_cursor >= _keys.Length)
         {
             Application.Quit();
             return;
