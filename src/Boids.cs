@@ -123,8 +123,7 @@ public class Boids : MonoBehaviour
         // spread the neighbour search over several steps.
         _chunkId = (_chunkId + 1) % chunkSize;
         float delta = Time.fixedDeltaTime * speed;
-        // Starting at the chunk id skips movement for boids below it in this step.
-        for (int j = _chunkId; j < count; j++)
+        for (int j = 0; j < count; j++)
         {
             var boid = boids[j];
             Vector3 asKey = ASKey(boid.position);
@@ -245,8 +244,7 @@ public class Boids : MonoBehaviour
                 }
             }
         }
-        // The instance count is one less than the array length, so the last matrix is never drawn.
-        Graphics.DrawMeshInstanced(mdl, 0, mtl, matrices, matrices.Length - 1, null, castShadows ? UnityEngine.Rendering.ShadowCastingMode.On : UnityEngine.Rendering.ShadowCastingMode.Off);
+        Graphics.DrawMeshInstanced(mdl, 0, mtl, matrices, matrices.Length, null, castShadows ? UnityEngine.Rendering.ShadowCastingMode.On : UnityEngine.Rendering.ShadowCastingMode.Off);
     }
 
     [SerializeField]
