@@ -139,9 +139,7 @@ public class CityGen : MonoBehaviour
                 so = Spawn(so, ei, c, Mathf.Lerp(diverge.x, diverge.y, t));
             }
 
-            // Assumes every spawn added an edge; skipped degenerate edges shift the window start
-            // later than the true first new edge.
-            se = mesh.edges.Count - (es - se) * c;
+            se = es;
 
             sd--;
             c += edgeIncrementOverDepth;
