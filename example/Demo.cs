@@ -49,8 +49,9 @@ public class Demo
         }
 
         var extents = boids.transform.localScale;
-        int inside = BoidPositions(boids).Count(p => Mathf.Abs(p.x) <= extents.x && Mathf.Abs(p.y) <= extents.y && Mathf.Abs(p.z) <= extents.z);
-        Console.WriteLine($"flock: {inside} boids inside the bounds {extents}, {BoidPositions(boids).Length - inside} outside"
+        var positions = BoidPositions(boids);
+        int inside = positions.Count(p => Mathf.Abs(p.x) <= extents.x && Mathf.Abs(p.y) <= extents.y && Mathf.Abs(p.z) <= extents.z);
+        Console.WriteLine($"flock: {inside} boids inside the bounds {extents}, {positions.Length - inside} outside"
             + $", {Graphics.lastInstanced.count} instances drawn");
         var terrain = Graphics.lastProcedural;
         Console.WriteLine($"terrain: {terrain.vertexCount} vertices as {terrain.topology} around {terrain.bounds.center}");
