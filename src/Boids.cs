@@ -180,8 +180,6 @@ public class Boids : MonoBehaviour
             }
 
             boid.position += boid.velocity * delta;
-            var newASKey = ASKey(boid.position);
-            ExtensionMethods.SetDefaultNew(_accelerationStructure, newASKey).Add(j);
 
             if (j % chunkSize == _chunkId)
             {
@@ -203,6 +201,10 @@ public class Boids : MonoBehaviour
                     boid.position.z = Mathf.Sign(boid.position.z) * extents.z;
                 }
             }
+
+            // Listed under the cell of its clamped position, where the next step looks for it.
+            var newASKey = ASKey(boid.position);
+            ExtensionMethods.SetDefaultNew(_accelerationStructure, newASKey).Add(j);
         }
     }
 

@@ -14,6 +14,9 @@ public class DemoTests
     {
         var demo = new Demo();
         var boids = demo.AddFlock();
+        // A bound just inside the edge of a grid cell (cells are 1 wide, centred on whole
+        // numbers), so clamping a boid onto it moves it back into the next cell.
+        boids.transform.localScale = Vector3.one * 4.45f;
         demo.Enable();
         const int steps = 300;
         var travelled = new float[100];
@@ -33,8 +36,10 @@ public class DemoTests
         float stepLength = boids.speed * Time.fixedDeltaTime;
         Assert.All(travelled, distance => Assert.InRange(distance, stepLength * steps * 0.95f, stepLength * steps * 1.05f));
         // The bounds are checked on the steering steps, one in four.
-        float limit = 5 + 4 * stepLength;
+        float limit = 4.45f + 4 * stepLength;
         Assert.All(last, p => Assert.True(Mathf.Abs(p.x) <= limit && Mathf.Abs(p.y) <= limit && Mathf.Abs(p.z) <= limit, p.ToString()));
+        var grid = (IDictionary)Demo.Get(boids, "_accelerationStructure");
+        Assert.Equal(Enumerable.Range(0, 100), grid.Values.Cast<IEnumerable>().SelectMany(list => list.Cast<int>()).OrderBy(i => i));
         Assert.Equal(1000, Graphics.lastInstanced.count);
         Assert.Equal(1000, Graphics.lastInstanced.matrices.Length);
     }
