@@ -47,13 +47,13 @@ public class CameraAnimator : MonoBehaviour
     {
         // Keys are read in pairs: the current start key and the next key, whose duration ends the
         // segment.
-        if (_audio.time - _timeOffset > _keys[_cursor + 1].duration)
+        if (_cursor + 1 < _keys.Length && _audio.time - _timeOffset > _keys[_cursor + 1].duration)
         {
             _timeOffset += _keys[_cursor + 1].duration;
             _cursor += 2;
         }
 
-        if (_cursor >= _keys.Length)
+        if (_cursor + 1 >= _keys.Length)
         {
             Application.Quit();
             return;

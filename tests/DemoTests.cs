@@ -136,6 +136,8 @@ public class DemoTests
         }
         Assert.True(Application.quitRequested);
         Assert.InRange(demo.time, 6, 6.05f);
+        // Quitting is a request that the editor ignores: the next frame quits again.
+        demo.Frame();
     }
 
     [Fact]
