@@ -131,8 +131,8 @@ public class CityGen : MonoBehaviour
         while (sd > 0)
         {
             // t runs from 1 at the first level to 0 at the last, blending diverge.x to diverge.y;
-            // with depth 1 this divides 0 by 0.
-            float t = (sd - 1) / (depth - 1f);
+            // a single level takes diverge.x.
+            float t = depth > 1 ? (sd - 1) / (depth - 1f) : 1;
             int es = mesh.edges.Count;
             for (var ei = se; ei < es; ei++)
             {
@@ -924,6 +924,8 @@ public class CityGen : MonoBehaviour
         {
             var result = new Mesh
             {
+                // 32-bit indices, as a city passes the 65536 vertices that 16 bits reach.
+                indexFormat = UnityEngine.Rendering.IndexFormat.UInt32,
                 vertices = vertices.ToArray(),
                 colors = colors.ToArray(),
                 uv = uvs.ToArray(),

@@ -79,6 +79,18 @@ public class DemoTests
         // 1 + 3 + 12 + 60 + 360 roads less the ones that collapse to a point: with the window
         // starting too early, roads of an older level spawn again and 434 grow.
         Assert.Equal(428, edges.Count);
+
+        // With one level the blend from diverge.x to diverge.y must not divide 0 by 0.
+        Demo.Set(city, "depth", 1);
+        demo.Send("OnEnable");
+        Assert.All(city.GetComponent<MeshFilter>().sharedMesh.vertices, v => Assert.True(float.IsFinite(v.x + v.z), v.ToString()));
+
+        // Five levels need more vertices than 16-bit indices reach.
+        Demo.Set(city, "depth", 5);
+        demo.Send("OnEnable");
+        vertices = city.GetComponent<MeshFilter>().sharedMesh.vertices;
+        Assert.True(edges.Count * 30 > 65536);
+        Assert.Equal(30 * edges.Count, vertices?.Length);
     }
 
     [Fact]

@@ -63,7 +63,26 @@ namespace UnityEngine
 
     public class Mesh
     {
-        public Vector3[] vertices { get; set; }
+        private Vector3[] _vertices;
+
+        public IndexFormat indexFormat = IndexFormat.UInt16;
+
+        /// <summary>
+        /// As in the engine, more vertices than 16-bit indices reach are refused with an error.
+        /// </summary>
+        public Vector3[] vertices
+        {
+            get { return _vertices; }
+            set
+            {
+                if (indexFormat == IndexFormat.UInt16 && value.Length > 65536)
+                {
+                    Debug.LogError("Mesh.vertices is too large for 16-bit indices");
+                    return;
+                }
+                _vertices = value;
+            }
+        }
         public Color[] colors { get; set; }
         public Vector2[] uv { get; set; }
         public int[] triangles { get; set; }
@@ -122,5 +141,11 @@ namespace UnityEngine.Rendering
     {
         Off,
         On
+    }
+
+    public enum IndexFormat
+    {
+        UInt16,
+        UInt32
     }
 }
