@@ -154,7 +154,7 @@ public class Boids : MonoBehaviour
                         {
                             // Turns the heading away from each neighbour that is too close, at
                             // most the avoidance angle per neighbour.
-                            boid.velocity = Align(boid.velocity, (dif), avoidance);
+                            boid.velocity = Align(boid.velocity, dif, avoidance);
                         }
 
                         if (sqrDif < _sqrVisionRadius)
@@ -170,9 +170,8 @@ public class Boids : MonoBehaviour
                 {
                     // Turns the summed neighbour positions into their mean, the point the boid
                     // turns toward by the gravitate angle.
-                    float sqrboidcount = 1 / (float)boidCount;
-                    pos *= (sqrboidcount);
-                    vel = (vel.normalized);
+                    pos *= 1f / boidCount;
+                    vel = vel.normalized;
 
                     boid.velocity = Align(boid.velocity, vel, align);
                     boid.velocity = Align(boid.velocity, pos - boid.position, gravitate);
@@ -228,14 +227,14 @@ public class Boids : MonoBehaviour
                 // Mesh size follows speed, so a boid with zero velocity is drawn with zero size.
                 float size = boid.velocity.magnitude * 0.1f;
                 var pos = boid.position + offset;
-                Vector3 Y = Vector3.Cross(Vector3.up, boid.velocity).normalized * size;
-                Vector3 X = Vector3.Cross(boid.velocity, Y).normalized * size;
-                Vector3 Z = boid.velocity.normalized * size;
+                Vector3 right = Vector3.Cross(Vector3.up, boid.velocity).normalized * size;
+                Vector3 up = Vector3.Cross(boid.velocity, right).normalized * size;
+                Vector3 forward = boid.velocity.normalized * size;
 
                 Matrix4x4 matrix = Matrix4x4.zero;
-                matrix.SetColumn(0, Y * boid.scale);
-                matrix.SetColumn(1, X * boid.scale);
-                matrix.SetColumn(2, Z * boid.scale);
+                matrix.SetColumn(0, right * boid.scale);
+                matrix.SetColumn(1, up * boid.scale);
+                matrix.SetColumn(2, forward * boid.scale);
                 // Each boid is drawn upscaleCount times, offset by fixed random vectors of length
                 // 2 scaled by the boid scale.
                 for (int j = 0; j < upscaleCount; j++)
