@@ -23,7 +23,7 @@ public class CityGen : MonoBehaviour
     /// Rotates v in place by a radians, clockwise for positive a in a y-up frame (x' = x·cos +
     /// y·sin).
     /// </summary>
-    void pR(ref Vector2 v, float a)
+    void Rotate(ref Vector2 v, float a)
     {
         float c = Mathf.Cos(a), s = Mathf.Sin(a);
         var vx = v.x * c + v.y * s;
@@ -60,11 +60,10 @@ public class CityGen : MonoBehaviour
             float axialMagnitude = s * UnityEngine.Random.Range(0.8f, 1.4f);
             s = -s;
             Vector2 axial = d * axialMagnitude;
-            Vector2 axial2 = axial;
-            pR(ref axial2, UnityEngine.Random.Range(-1f, 1f) * diversion);
-            // (axial2.y, -axial2.x) is axial2 turned a quarter turn, so the new road leaves
+            Rotate(ref axial, UnityEngine.Random.Range(-1f, 1f) * diversion);
+            // (axial.y, -axial.x) is axial turned a quarter turn, so the new road leaves
             // roughly perpendicular to its parent edge.
-            Line next = new Line(o, new Vector2(o.x + axial2.y, o.y - axial2.x));
+            Line next = new Line(o, new Vector2(o.x + axial.y, o.y - axial.x));
 
             // Lower parameter is the intersection causing early road termination
             float minTerm = 1f;
@@ -100,7 +99,7 @@ public class CityGen : MonoBehaviour
             int ai = mesh.AddPoint(next.a);
             // The end point is snapped by AddPoint, so a road ending on an existing edge shares
             // nothing with it yet; the split pass below joins them.
-            int bi = mesh.AddPoint(new Vector2(next.a.x + axial2.y * minTerm, next.a.y - axial2.x * minTerm));
+            int bi = mesh.AddPoint(new Vector2(next.a.x + axial.y * minTerm, next.a.y - axial.x * minTerm));
             // Both ends may snap to the same point when minTerm is near zero; an edge with equal
             // indices is skipped.
             if (ai != bi)
@@ -122,27 +121,27 @@ public class CityGen : MonoBehaviour
         UnityEngine.Random.InitState(seed);
 
 
-        int se = 0;
-        int sd = depth;
-        int c = initialEdgeCount;
-        int so = 1;
+        int windowStart = 0;
+        int remainingDepth = depth;
+        int spawnCount = initialEdgeCount;
+        int side = 1;
         // Each depth level spawns only from edges added in the previous level, tracked by the
-        // window [se, es).
-        while (sd > 0)
+        // window [windowStart, windowEnd).
+        while (remainingDepth > 0)
         {
             // t runs from 1 at the first level to 0 at the last, blending diverge.x to diverge.y;
             // a single level takes diverge.x.
-            float t = depth > 1 ? (sd - 1) / (depth - 1f) : 1;
-            int es = mesh.edges.Count;
-            for (var ei = se; ei < es; ei++)
+            float t = depth > 1 ? (remainingDepth - 1) / (depth - 1f) : 1;
+            int windowEnd = mesh.edges.Count;
+            for (var edgeIndex = windowStart; edgeIndex < windowEnd; edgeIndex++)
             {
-                so = Spawn(so, ei, c, Mathf.Lerp(diverge.x, diverge.y, t));
+                side = Spawn(side, edgeIndex, spawnCount, Mathf.Lerp(diverge.x, diverge.y, t));
             }
 
-            se = es;
+            windowStart = windowEnd;
 
-            sd--;
-            c += edgeIncrementOverDepth;
+            remainingDepth--;
+            spawnCount += edgeIncrementOverDepth;
         }
 
         // Road geometry is emitted before splitting, so roads use the unsplit edges.
@@ -189,7 +188,7 @@ public class CityGen : MonoBehaviour
 
             // Splits are applied from a to b: each piece runs from the current start to the split
             // point, then the original edge starts there, so it ends as the last piece up to b.
-            foreach (var s in es.Value.OrderBy((x => x.t)))
+            foreach (var s in es.Value.OrderBy(x => x.t))
             {
                 if (e.ai == s.pid)
                     continue;
@@ -200,7 +199,7 @@ public class CityGen : MonoBehaviour
 
         // For each point, its edges sorted by outgoing angle; turning to the neighbour in this
         // order traces face boundaries.
-        var above = mesh.AngleSortedPointConnectivity();
+        var connectivity = mesh.AngleSortedPointConnectivity();
 
         //Determine enclosed areas
 
@@ -209,7 +208,7 @@ public class CityGen : MonoBehaviour
         {
             for (int i = 0; i < mesh.points.Count; i++)
             {
-                foreach (var first in above[i])
+                foreach (var first in connectivity[i])
                 {
                     Edge cur = first;
                     List<Edge> es = new List<Edge>();
@@ -224,7 +223,7 @@ public class CityGen : MonoBehaviour
                     int dir = f == 0 ? -1 : 1;
                     do
                     {
-                        var polygonAroundPoint = above[curPoint];
+                        var polygonAroundPoint = connectivity[curPoint];
                         // Math.Mod keeps the index non-negative when stepping back from position
                         // 0.
                         cur = polygonAroundPoint[Math.Mod(polygonAroundPoint.IndexOf(cur) + dir, polygonAroundPoint.Count)];
@@ -297,10 +296,10 @@ public class CityGen : MonoBehaviour
                 Vector2 cur = poly.Vertex(i);
                 Vector2 dprev = poly.Vertex(Math.Mod(i - 1, count)) - cur;
                 Vector2 dnext = poly.Vertex((i + 1) % count) - cur;
-                float cross = Mathf.Abs(Vector2.Dot(dprev.normalized, dnext.normalized));
+                float colinearity = Mathf.Abs(Vector2.Dot(dprev.normalized, dnext.normalized));
                 // |dot| near 1 means the neighbours are on one line through this vertex, whose
                 // bisector would be unreliable.
-                if (cross >= 0.999f)
+                if (colinearity >= 0.999f)
                 {
                     poly.vertices.RemoveAt(i);
                     poly.insetVectors.RemoveAt(i);
@@ -329,10 +328,10 @@ public class CityGen : MonoBehaviour
                     Vector2 twonext = poly.Vertex((i + 2) % count);
                     var l0 = new Line(curA, prev);
                     var l1 = new Line(curB, twonext);
-                    Vector2 i2 = l0.Intersect(l1);
+                    Vector2 intersection = l0.Intersect(l1);
                     // Stores the inset vector that moves vertex next onto the intersection at this
                     // inset distance.
-                    poly.insetVectors[next] = (curB + (twonext - curB) * i2.y - cur0B) / poly.inset;
+                    poly.insetVectors[next] = (curB + (twonext - curB) * intersection.y - cur0B) / poly.inset;
                     poly.vertices.RemoveAt(i);
                     poly.insetVectors.RemoveAt(i);
                     count--;
@@ -414,28 +413,28 @@ public class CityGen : MonoBehaviour
 
                     mesh.polygons.Add(segment);
 
-                    Vector3 o0 = XZPLane(origin + mainEdge * lastSubdivisionEnd);
-                    Vector3 o1 = XZPLane(origin + mainEdge * subdivisionStart);
-                    Vector3 o2 = XZPLane(origin + mainEdge * lastSubdivisionEnd + perpBase * wall);
-                    Vector3 o3 = XZPLane(origin + mainEdge * subdivisionStart + perpBase * wall);
+                    Vector3 o0 = XZPlane(origin + mainEdge * lastSubdivisionEnd);
+                    Vector3 o1 = XZPlane(origin + mainEdge * subdivisionStart);
+                    Vector3 o2 = XZPlane(origin + mainEdge * lastSubdivisionEnd + perpBase * wall);
+                    Vector3 o3 = XZPlane(origin + mainEdge * subdivisionStart + perpBase * wall);
                     Vector3 t0 = o0 + extrusion;
                     Vector3 t1 = o1 + extrusion;
                     Vector3 t2 = o2 + extrusion;
                     Vector3 t3 = o3 + extrusion;
                     // Red carries the height factor; alpha 0 marks walls and roof slopes, alpha 1
                     // the gable triangles.
-                    var lind = new Color(h, 0, 0, 0);
+                    var color = new Color(h, 0, 0, 0);
                     output.Quad(o0,
                                 o1,
                                 t0,
                                 t1,
-                                lind);
+                                color);
 
                     output.Quad(o3,
                                 o2,
                                 t3,
                                 t2,
-                                lind);
+                                color);
 
                     // Ridge line of a pitched roof, half a wall thickness below the eaves
                     // midpoint.
@@ -445,29 +444,29 @@ public class CityGen : MonoBehaviour
                                 t1,
                                 to0,
                                 to1,
-                                lind);
+                                color);
 
                     output.Quad(to0,
                                 to1,
                                 t2,
                                 t3,
-                                lind);
+                                color);
 
                     output.Quad(o2,
                                 o0,
                                 t2,
                                 t0,
-                                lind);
+                                color);
 
                     output.Quad(o1,
                                 o3,
                                 t1,
                                 t3,
-                                lind);
+                                color);
 
-                    lind = new Color(h, 0, 0, 1);
-                    output.Tri(t0, to0, t2, lind);
-                    output.Tri(t3, to1, t1, lind);
+                    color = new Color(h, 0, 0, 1);
+                    output.Tri(t0, to0, t2, color);
+                    output.Tri(t3, to1, t1, color);
                     
                     lastSubdivisionEnd = subdivisionStart;
                 }
@@ -499,10 +498,10 @@ public class CityGen : MonoBehaviour
                 float h2 = UnityEngine.Random.Range(0f, 1f);
                 var extrusion2 = Vector3.up * (Mathf.Pow(h2, 3) * 2 + 0.5f) * Mathf.Abs(wall);
 
-                var o = XZPLane(origin);
-                var p = XZPLane(origin + mainEdge.normalized * wall);
-                var r = XZPLane(poly.Vertex(next, wall));
-                var q = XZPLane(origin + parBase.normalized * wall);
+                var o = XZPlane(origin);
+                var p = XZPlane(origin + mainEdge.normalized * wall);
+                var r = XZPlane(poly.Vertex(next, wall));
+                var q = XZPlane(origin + parBase.normalized * wall);
 
                 var t = o + extrusion2;
                 var u = p + extrusion2;
@@ -512,31 +511,31 @@ public class CityGen : MonoBehaviour
                 var to = (t + u) * 0.5f - Vector3.up * (wall * 0.5f);
                 var to2 = (t + v2) * 0.5f - Vector3.up * (wall * 0.5f);
                 var tw = (t + w) * 0.5f - Vector3.up * (wall * 0.5f);
-                var lind2 = new Color(h2, 0, 0, 0);
+                var cornerColor = new Color(h2, 0, 0, 0);
 
-                output.Tri(t, to, tw, lind2);
-                output.Tri(t, tw, to2, lind2);
-                output.Quad(to2, tw, v2, w, lind2);
-                output.Quad(tw, to, w, u, lind2);
-                output.Quad(u, t, p, o, lind2);
-                output.Quad(t, v2, o, q, lind2);
-                output.Quad(w, u, r, p, lind2);
-                output.Quad(v2, w, q, r, lind2);
+                output.Tri(t, to, tw, cornerColor);
+                output.Tri(t, tw, to2, cornerColor);
+                output.Quad(to2, tw, v2, w, cornerColor);
+                output.Quad(tw, to, w, u, cornerColor);
+                output.Quad(u, t, p, o, cornerColor);
+                output.Quad(t, v2, o, q, cornerColor);
+                output.Quad(w, u, r, p, cornerColor);
+                output.Quad(v2, w, q, r, cornerColor);
 
-                lind2 = new Color(h2, 0, 0, 1);
-                output.Tri(t, to2, v2, lind2);
-                output.Tri(t, u, to, lind2);
+                cornerColor = new Color(h2, 0, 0, 1);
+                output.Tri(t, to2, v2, cornerColor);
+                output.Tri(t, u, to, cornerColor);
             }
 
             // Leaves the inset at half the wall, so Vertex now returns points midway across the
             // building row.
-            poly.inset = (wall * 0.5f);
+            poly.inset = wall * 0.5f;
         }
 
         GetComponent<MeshFilter>().sharedMesh = output.GenerateMesh();
     }
 
-    private Vector3 XZPLane(Vector2 v)
+    private Vector3 XZPlane(Vector2 v)
     {
         return new Vector3(v.x, 0.0f, v.y);
     }
@@ -552,8 +551,8 @@ public class CityGen : MonoBehaviour
             // fh
             //************
 
-            var ab = XZPLane(e.a);
-            var cd = XZPLane(e.b);
+            var ab = XZPlane(e.a);
+            var cd = XZPlane(e.b);
             // Road half-width is insetStartEnd.x; the slab extends one unit below ground.
             var norm = new Vector3(cd.z - ab.z, 0, ab.x - cd.x).normalized * insetStartEnd.x;
             
