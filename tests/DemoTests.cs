@@ -4,8 +4,8 @@ using UnityEngine;
 using Xunit;
 
 /// <summary>
-/// Each job through the scripts as the example's scene joins them. One class, so the tests run one
-/// at a time: the engine's statics (Camera.main, Graphics, Random) are shared.
+/// Each part of the demo through the scripts as the example's scene joins them. One class, so the
+/// tests run one at a time: the engine's statics (Camera.main, Graphics, Random) are shared.
 /// </summary>
 public class DemoTests
 {
